@@ -81,7 +81,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
                 _log.Error(bindEx, $"[{SourceName}] CRITICAL: Could not bind to port {_config.Port}. Detailed error: {bindEx.Message}");
                 _transport?.Dispose();
                 _transport = null;
-                await SetConnectionStateAsync(SourceConnectionState.Error, "Port conflict: " + bindEx.Message, null, null);
+                await SetConnectionStateAsync(SourceConnectionState.Faulted, "Port conflict: " + bindEx.Message, null, null);
                 return;
             }
             
@@ -427,7 +427,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
     }
 
     /// <summary>
-    /// Missing fields fall back to 0, false or "". A point typed Double whose stored value is an
+    /// Missing fields fall back to 0, false or "". A point typed Float or Double whose stored value is an
     /// Int32 therefore reads as 0.0, not as the integer. Doubles are narrowed to float for REAL, so
     /// precision beyond about 7 digits is lost.
     /// </summary>
@@ -435,6 +435,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
     {
         switch (targetType)
         {
+            case SourceValueType.Float:
             case SourceValueType.Double:
                 // The cast to float drops precision. For example, 0.1234567891 goes out as roughly
                 // 0.12345679.
@@ -515,7 +516,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
             DisplayName = pt.Name,
             Path = $"Type{pt.ObjectType}/Inst{pt.Instance}",
             Category = "Exposed Objects",
-            Kind = SourceItemKind.ValueItem,
+            Kind = SourceItemKind.DataPoint,
             Access = SourceItemAccess.ReadWrite,
             ValueType = pt.DataType,
             IsBrowsable = true,

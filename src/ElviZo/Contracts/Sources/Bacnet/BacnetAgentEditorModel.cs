@@ -24,15 +24,3 @@ public class BacnetAgentEditorModel
     public List<BacnetPointDto> SelectedPoints { get; set; } = new();
     public Dictionary<string, string> ExtraSettings { get; set; } = new();
 }
-
-public class BacnetPointDto
-{
-    public string Id { get; set; } = Guid.NewGuid().ToString();
-    public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public string DeviceEndpoint { get; set; } = string.Empty;
-    public uint ObjectType { get; set; }
-    public uint Instance { get; set; }
-    public SourceValueType DataType { get; set; } = SourceValueType.String;
-    public SourceItemAccess Access { get; set; } = SourceItemAccess.ReadOnly;
-}

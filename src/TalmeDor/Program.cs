@@ -1,0 +1,1 @@
+Console.WriteLine("usage: TalmeDor <sources.json> <plugin assembly>...");

@@ -1,0 +1,67 @@
+using System.IO.BACnet;
+using System.Net;
+using System.Net.Sockets;
+using ElviZo.Contracts.Sources;
+using ElviZo.Contracts.Sources.Bacnet;
+using ElviZo.Logging;
+using TalmeDor.Sources;
+using TalmeDor.Sources.Bacnet;
+
+namespace TalmeDor.Tests;
+
+/// <summary>
+/// Sockets on 127.0.0.1, agents built as the service builds them, and a BACnet peer.
+/// </summary>
+internal static class TestNet
+{
+    public const string Loopback = "127.0.0.1";
+
+    public static int FreePort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    public static BacnetAddress Address(int port) =>
+        new(BacnetAddressTypes.IP, 0, [127, 0, 0, 1, (byte)(port >> 8), (byte)port]);
+
+    public static BacnetClient Peer(int port = 0)
+    {
+        var client = new BacnetClient(new BacnetIpUdpProtocolTransport(port, false, false, 1472, Loopback), 500, 2);
+        client.Start();
+        return client;
+    }
+
+    public static BacnetPointDto Point(string id, BacnetObjectTypes type, uint instance, SourceValueType dataType, string endpoint = "") =>
+        new() { Id = id, Name = id + " name", Description = id + " text", ObjectType = (uint)type, Instance = instance, DataType = dataType, DeviceEndpoint = endpoint };
+
+    public static SourceDto Agent(int port, string host = Loopback, Action<BacnetAgentEditorModel>? edit = null, params BacnetPointDto[] points)
+    {
+        var model = new BacnetAgentEditorModel { Id = Guid.NewGuid(), Name = "agent", HostOrUrl = host, Port = port, SelectedPoints = points.ToList() };
+        edit?.Invoke(model);
+        return BacnetAgentSettingsCodec.ToSourceDto(model);
+    }
+
+    public static async Task<SourceAdapterBase> StartAsync(SourceDto source, bool walker = false)
+    {
+        var adapter = walker
+            ? new BacnetWalkerAdapterFactory(NullAviLogger.Instance).Create(source)
+            : new BacnetAgentAdapterFactory(NullAviLogger.Instance).Create(source);
+        await adapter.StartAsync();
+        return adapter;
+    }
+
+    public static IList<BacnetValue> Read(this BacnetClient peer, int port, BacnetObjectId id, BacnetPropertyIds property, uint index = uint.MaxValue)
+    {
+        Assert.True(peer.ReadPropertyRequest(Address(port), id, property, out var values, 0, index), $"read {id} {property}");
+        return values;
+    }
+
+    public static SourceValueData Double(double value) => new() { ValueType = SourceValueType.Double, DoubleValue = value };
+
+    public static async Task<T> Within<T>(this Task<T> task, int ms = 5000)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(ms)));
+        return await task;
+    }
+}
