@@ -42,11 +42,19 @@ internal static class TestNet
         return BacnetAgentSettingsCodec.ToSourceDto(model);
     }
 
-    public static async Task<SourceAdapterBase> StartAsync(SourceDto source, bool walker = false)
+    public static SourceDto Walker(int remotePort, Action<BacnetWalkerEditorModel>? edit = null, params BacnetPointDto[] points)
     {
-        var adapter = walker
-            ? new BacnetWalkerAdapterFactory(NullAviLogger.Instance).Create(source)
-            : new BacnetAgentAdapterFactory(NullAviLogger.Instance).Create(source);
+        var model = new BacnetWalkerEditorModel { Id = Guid.NewGuid(), Name = "walker", HostOrUrl = Loopback, Port = 0, RemotePort = remotePort, SelectedPoints = points.ToList() };
+        edit?.Invoke(model);
+        return BacnetWalkerSettingsCodec.ToSourceDto(model);
+    }
+
+    public static async Task<SourceAdapterBase> StartAsync(SourceDto source, IAviLogger? log = null)
+    {
+        log ??= NullAviLogger.Instance;
+        var adapter = source.SourceType == "norrelio.plugin.bacnetwalker"
+            ? new BacnetWalkerAdapterFactory(log).Create(source)
+            : new BacnetAgentAdapterFactory(log).Create(source);
         await adapter.StartAsync();
         return adapter;
     }
@@ -64,4 +72,22 @@ internal static class TestNet
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(ms)));
         return await task;
     }
+}
+
+/// <summary>
+/// Keeps every line logged, so a test can see what an adapter reports.
+/// </summary>
+internal class RecordingLogger : IAviLogger
+{
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new();
+
+    public IAviLogger ForRegion(string region) => this;
+    public void Trace(string message) => Lines.Enqueue(message);
+    public void Debug(string message) => Lines.Enqueue(message);
+    public void Info(string message) => Lines.Enqueue(message);
+    public void Warn(string message) => Lines.Enqueue(message);
+    public void Error(string message) => Lines.Enqueue(message);
+    public void Error(Exception exception, string message) => Lines.Enqueue(message);
+
+    public bool Has(string part) => Lines.Any(l => l.Contains(part));
 }

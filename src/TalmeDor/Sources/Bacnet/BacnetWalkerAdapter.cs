@@ -566,7 +566,7 @@ namespace TalmeDor.Sources.Bacnet
 
     private BacnetValue MapSourceValueToBacnetValue(SourceValueData data)
     {
-      if (data.ValueType == SourceValueType.Float)
+      if (data.ValueType == SourceValueType.Float || data.ValueType == SourceValueType.Double)
         return new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_REAL, (float)data.DoubleValue!.Value);
       if (data.ValueType == SourceValueType.Int32)
         return new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_SIGNED_INT, data.Int32Value);
