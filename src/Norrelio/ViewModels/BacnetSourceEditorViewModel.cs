@@ -161,7 +161,7 @@ public partial class BacnetSourceEditorViewModel : ObservableObject, ISourceEdit
 
             // A non-success reply keeps the editor open and shows the service's message. Saved is
             // raised only on success.
-            if (resp.Code == IpcResultCode.Success)
+            if (resp.Code == IpcResponseCode.Ok)
                 Saved?.Invoke();
             else
                 await DialogService.ShowAlertAsync("Save Failed", resp.ErrorMessage ?? "Unknown error.");

@@ -159,7 +159,7 @@ namespace Norrelio.ViewModels
                 // Any non-Ok result code or thrown exception shows an alert and leaves the editor
                 // open; Saved is raised only on Ok.
                 var resp = await _ipcClient.SendAsync(req, default);
-                if (resp.Code == ElviZo.Contracts.Ipc.IpcResultCode.Ok)
+                if (resp.Code == ElviZo.Contracts.Ipc.IpcResponseCode.Ok)
                 {
                     Saved?.Invoke();
                 }

@@ -16,7 +16,7 @@ public class SourceDto
     public Guid Id { get; set; }
     public string Name { get; set; } = "";
     public string SourceType { get; set; } = "";
-    public bool Enabled { get; set; }
+    public bool Enabled { get; set; } = true;
     public string HostOrUrl { get; set; } = "";
     public int Port { get; set; }
     public string Notes { get; set; } = "";

@@ -39,11 +39,11 @@ namespace Norrelio.Plugin.BacnetAgent
 
         public PluginRuleIntegration? RuleIntegration => null;  // No rule integration
 
-        private byte[] GetEmbeddedIconBytes()
+        internal static byte[] GetEmbeddedIconBytes(string resourceName = "Norrelio.Plugin.BacnetAgent.icon.png")
         {
             // Load PNG as byte array from embedded resources
-            using var stream = GetType().Assembly.GetManifestResourceStream(
-                "Norrelio.Plugin.BacnetAgent.icon.png");
+            using var stream = typeof(BacnetAgentPluginDefinition).Assembly.GetManifestResourceStream(
+                resourceName);
 
             // A missing icon resource yields an empty array, not an exception.
             if (stream == null)

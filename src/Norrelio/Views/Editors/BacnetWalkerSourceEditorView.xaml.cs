@@ -13,6 +13,23 @@ public partial class BacnetWalkerSourceEditorView : UserControl
 
     private void DataGrid_Sorting(object sender, DataGridSortingEventArgs e)
     {
+        var direction = ToggleSortDirection((DataGrid)sender, e);
+        var column = e.Column;
+
+        if (DataContext is BacnetWalkerSourceEditorViewModel vm)
+        {
+            // SortMemberPath is empty for columns without one, and the view model receives it as
+            // it is.
+            vm.SortPoints(column.SortMemberPath, direction);
+        }
+    }
+
+    /// <summary>
+    /// Takes the sort from the grid, flips the clicked column's direction and clears the others;
+    /// the view model then sorts by the direction returned. The agent's editor view shares it.
+    /// </summary>
+    internal static ListSortDirection ToggleSortDirection(DataGrid dataGrid, DataGridSortingEventArgs e)
+    {
         // Marking the event handled stops the grid's own sort, so ordering comes only from the
         // view model.
         e.Handled = true;
@@ -27,7 +44,6 @@ public partial class BacnetWalkerSourceEditorView : UserControl
         column.SortDirection = direction;
 
         // Deselect other columns
-        var dataGrid = (DataGrid)sender;
         // Only one column shows a sort arrow at a time, matching the single key passed to
         // SortPoints.
         foreach (var col in dataGrid.Columns)
@@ -38,11 +54,6 @@ public partial class BacnetWalkerSourceEditorView : UserControl
             }
         }
 
-        if (DataContext is BacnetWalkerSourceEditorViewModel vm)
-        {
-            // SortMemberPath is empty for columns without one, and the view model receives it as
-            // it is.
-            vm.SortPoints(column.SortMemberPath, direction);
-        }
+        return direction;
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Net.Sockets;
 using System.Windows.Data;
+using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.Bacnet;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -63,7 +64,14 @@ public partial class BacnetWalkerEditorViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(HasNoDiscoveredItems));
         OnPropertyChanged(nameof(HasDiscoveredItems));
+        PreviousPageCommand.NotifyCanExecuteChanged();
+        NextPageCommand.NotifyCanExecuteChanged();
     }
+
+    /// <summary>
+    /// The page commands run only while no load is in progress.
+    /// </summary>
+    private bool CanHandleDiscoveredSearch() => !IsLoading;
 
     [ObservableProperty]
     private string loadingStatus = "Loading stored device ID...";
