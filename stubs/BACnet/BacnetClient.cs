@@ -136,18 +136,18 @@ public class BacnetClient : IDisposable
         foreach (var value in valueList) apdu.Application(value);
         apdu.Closing(3);
         // Abort from the server (0x71), reason 4: segmentation-not-supported.
-        Send(adr, apdu.Length > MaxApdu ? new TagWriter(0x71, invokeId, 4) : apdu, false);
+        SendUnconfirmed(adr, apdu.Length > MaxApdu ? new TagWriter(0x71, invokeId, 4) : apdu);
     }
 
     public void SimpleAckResponse(BacnetAddress adr, BacnetConfirmedServices service, byte invokeId) =>
-        Send(adr, new TagWriter(0x20, invokeId, (byte)service), false);
+        SendUnconfirmed(adr, new TagWriter(0x20, invokeId, (byte)service));
 
     public void ErrorResponse(BacnetAddress adr, BacnetConfirmedServices service, byte invokeId, BacnetErrorClasses errorClass, BacnetErrorCodes errorCode)
     {
         var apdu = new TagWriter(0x50, invokeId, (byte)service);
         apdu.Application(new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, (uint)errorClass));
         apdu.Application(new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, (uint)errorCode));
-        Send(adr, apdu, false);
+        SendUnconfirmed(adr, apdu);
     }
 
     private static void WritePropertyReference(TagWriter writer, BacnetObjectId objectId, uint propertyId, uint arrayIndex)
@@ -202,7 +202,7 @@ public class BacnetClient : IDisposable
         }
         catch (Exception)
         {
-            // An unconfirmed message that can't be sent is dropped.
+            // A message that needs no answer, or is one, is dropped when it can't be sent.
         }
     }
 

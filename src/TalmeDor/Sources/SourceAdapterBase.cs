@@ -19,7 +19,7 @@ public abstract class SourceAdapterBase
     public Guid SourceId => Definition.Id;
     public string SourceName => Definition.Name;
 
-    /// <summary>Raised with the new state and its message.</summary>
+    /// <summary>Raised with the new state and its message, error and detail in one text.</summary>
     public event Action<SourceAdapterBase, SourceConnectionState, string?>? ConnectionStateChanged;
 
     /// <summary>Raised with every snapshot the adapter publishes.</summary>
@@ -52,7 +52,8 @@ public abstract class SourceAdapterBase
 
     protected Task SetConnectionStateAsync(SourceConnectionState state, string? message, Exception? error = null, string? detail = null)
     {
-        ConnectionStateChanged?.Invoke(this, state, error == null ? message : $"{message} ({error.Message})");
+        var text = string.Join(" ", new[] { message, error?.Message, detail }.Where(t => !string.IsNullOrEmpty(t)));
+        ConnectionStateChanged?.Invoke(this, state, text);
         return Task.CompletedTask;
     }
 
