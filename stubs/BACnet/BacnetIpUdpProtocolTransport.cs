@@ -52,17 +52,21 @@ public class BacnetIpUdpProtocolTransport : IDisposable
         _udp.EnableBroadcast = true;
         if (_receiving) return;
         _receiving = true;
-        _ = ReceiveLoopAsync(_udp);
+        // A thread of its own, so that answers still come in while callers block the thread pool
+        // waiting for them.
+        var socket = _udp;
+        new Thread(() => ReceiveLoop(socket)) { IsBackground = true, Name = "BACnet/IP receive" }.Start();
     }
 
-    private async Task ReceiveLoopAsync(UdpClient udp)
+    private void ReceiveLoop(UdpClient udp)
     {
+        var from = new IPEndPoint(IPAddress.Any, 0);
         while (_udp == udp)
         {
-            UdpReceiveResult received;
+            byte[] datagram;
             try
             {
-                received = await udp.ReceiveAsync().ConfigureAwait(false);
+                datagram = udp.Receive(ref from);
             }
             catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
             {
@@ -70,7 +74,7 @@ public class BacnetIpUdpProtocolTransport : IDisposable
             }
             try
             {
-                MessageReceived?.Invoke(received.Buffer, received.RemoteEndPoint);
+                MessageReceived?.Invoke(datagram, from);
             }
             catch
             {

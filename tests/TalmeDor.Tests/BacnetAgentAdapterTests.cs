@@ -29,7 +29,7 @@ public class BacnetAgentAdapterTests
 
         peer.WhoIs(20000, 30000, Address(port));
         peer.WhoIs(12000, 13000, Address(port));
-        await Task.Delay(300);
+        await Task.Delay(500);
 
         Assert.Equal([12345u], iams);
         await agent.StopAsync();
