@@ -158,31 +158,30 @@ internal class TagReader(byte[] bytes, int offset)
         if (AtEnd) return false;
         int saved = _pos;
         var t = Tag();
-        if (t.Context && t.Number == number && (lvt < 0 ? t.Lvt < 6 : t.Lvt == lvt)) { _pos = saved; return true; }
         _pos = saved;
-        return false;
+        return IsContext(t, number, lvt);
     }
 
-    public void Opening(byte number) => Expect(number, 6);
-    public void Closing(byte number) => Expect(number, 7);
+    /// <summary>A context tag with this number: an opening (6) or closing (7) tag, or one with content (-1).</summary>
+    private static bool IsContext((byte Number, bool Context, int Lvt, int Length) t, byte number, int lvt) =>
+        t.Context && t.Number == number && (lvt < 0 ? t.Lvt < 6 : t.Lvt == lvt);
 
-    private void Expect(byte number, int lvt)
+    private (byte Number, bool Context, int Lvt, int Length) ContextTag(byte number, int lvt = -1)
     {
         var t = Tag();
-        if (!t.Context || t.Number != number || t.Lvt != lvt) throw new InvalidDataException($"Tag {number} expected.");
+        if (!IsContext(t, number, lvt)) throw new InvalidDataException($"Context tag {number} expected.");
+        return t;
     }
 
-    public uint ContextUnsigned(byte number)
-    {
-        var t = Tag();
-        if (!t.Context || t.Number != number) throw new InvalidDataException($"Context tag {number} expected.");
-        return Unsigned(Take(t.Length));
-    }
+    public void Opening(byte number) => ContextTag(number, 6);
+    public void Closing(byte number) => ContextTag(number, 7);
+
+    public uint ContextUnsigned(byte number) => Unsigned(Take(ContextTag(number).Length));
 
     public BacnetObjectId ContextObjectId(byte number)
     {
-        var t = Tag();
-        if (!t.Context || t.Number != number || t.Length != 4) throw new InvalidDataException($"Context tag {number} expected.");
+        var t = ContextTag(number);
+        if (t.Length != 4) throw new InvalidDataException($"Context tag {number} is no object identifier.");
         return ObjectId(Take(4));
     }
 

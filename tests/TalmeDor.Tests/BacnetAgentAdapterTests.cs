@@ -70,8 +70,9 @@ public class BacnetAgentAdapterTests
         Assert.Equal("av1 text", peer.Read(port, Analog, BacnetPropertyIds.PROP_DESCRIPTION)[0].Value);
         Assert.Equal("0000", peer.Read(port, Analog, BacnetPropertyIds.PROP_STATUS_FLAGS)[0].Value!.ToString());
         Assert.Equal(16u, peer.Read(port, Analog, BacnetPropertyIds.PROP_PRIORITY_ARRAY, 0)[0].Value);
-        Assert.All(peer.Read(port, Analog, BacnetPropertyIds.PROP_PRIORITY_ARRAY), v => Assert.Null(v.Value));
-        Assert.Equal(16, peer.Read(port, Analog, BacnetPropertyIds.PROP_PRIORITY_ARRAY).Count);
+        var priorities = peer.Read(port, Analog, BacnetPropertyIds.PROP_PRIORITY_ARRAY);
+        Assert.Equal(16, priorities.Count);
+        Assert.All(priorities, v => Assert.Null(v.Value));
         Assert.Null(peer.Read(port, new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 9), BacnetPropertyIds.PROP_PRESENT_VALUE)[0].Value);
         Assert.Null(peer.Read(port, Analog, BacnetPropertyIds.PROP_LOCAL_DATE)[0].Value);
         await agent.StopAsync();
