@@ -60,6 +60,19 @@ public class SourceServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Two_new_sources_created_as_the_plugins_create_them_are_both_kept()
+    {
+        foreach (var port in new[] { FreePort(), FreePort() })
+        {
+            var created = new SourceDto { SourceType = "norrelio.plugin.bacnetagent" };
+            var source = Agent(port, edit: m => m.Id = created.Id);
+            Assert.Equal(IpcResponseCode.Ok, (await SendAsync(IpcCommand.UpsertSource, new UpsertSourceRequest { Source = source })).Code);
+        }
+
+        Assert.Equal(2, JsonSerializer.Deserialize<List<SourceDto>>(File.ReadAllText(_sourcesPath))!.Count);
+    }
+
+    [Fact]
     public async Task Test_connection_answers_success_or_the_adapters_detail()
     {
         var good = await SendAsync(IpcCommand.TestSourceConnection, new TestSourceConnectionRequest { Source = Agent(FreePort()) });

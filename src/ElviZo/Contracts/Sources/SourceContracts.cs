@@ -13,7 +13,7 @@ public enum SourceConnectionState { Idle, Connected, Faulted }
 /// </summary>
 public class SourceDto
 {
-    public Guid Id { get; set; }
+    public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
     public string SourceType { get; set; } = "";
     public bool Enabled { get; set; } = true;
