@@ -99,17 +99,15 @@ internal class TagWriter
         }
     }
 
-    private static byte[] Unsigned(uint value)
-    {
-        int length = value < 0x100 ? 1 : value < 0x10000 ? 2 : value < 0x1000000 ? 3 : 4;
-        var b = new byte[length];
-        for (int i = 0; i < length; i++) b[i] = (byte)(value >> (8 * (length - 1 - i)));
-        return b;
-    }
+    private static byte[] Unsigned(uint value) =>
+        BigEndian(value, value < 0x100 ? 1 : value < 0x10000 ? 2 : value < 0x1000000 ? 3 : 4);
 
-    private static byte[] Signed(int value)
+    private static byte[] Signed(int value) =>
+        BigEndian(value, value is >= -0x80 and < 0x80 ? 1 : value is >= -0x8000 and < 0x8000 ? 2 : value is >= -0x800000 and < 0x800000 ? 3 : 4);
+
+    /// <summary>The lowest length bytes of value, most significant first.</summary>
+    private static byte[] BigEndian(long value, int length)
     {
-        int length = value is >= -0x80 and < 0x80 ? 1 : value is >= -0x8000 and < 0x8000 ? 2 : value is >= -0x800000 and < 0x800000 ? 3 : 4;
         var b = new byte[length];
         for (int i = 0; i < length; i++) b[i] = (byte)(value >> (8 * (length - 1 - i)));
         return b;
