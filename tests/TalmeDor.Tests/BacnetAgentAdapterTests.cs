@@ -140,7 +140,7 @@ public class BacnetAgentAdapterTests
     [Fact]
     public async Task A_bad_host_faults_the_start_and_a_stop_frees_the_port()
     {
-        var bad = new TalmeDor.Sources.Bacnet.BacnetAgentAdapterFactory(ElviZo.Logging.NullAviLogger.Instance).Create(Agent(FreePort(), "not-an-address"));
+        var bad = Create(Agent(FreePort(), "not-an-address"));
         var states = new List<SourceConnectionState>();
         bad.ConnectionStateChanged += (a, state, message) => states.Add(state);
         await bad.StartAsync();

@@ -138,7 +138,7 @@ public class BacnetWalkerAdapterTests
     public async Task Test_connection_succeeds_on_a_free_port_and_stop_frees_the_socket()
     {
         int port = FreePort();
-        var walker = new TalmeDor.Sources.Bacnet.BacnetWalkerAdapterFactory(ElviZo.Logging.NullAviLogger.Instance).Create(Walker(FreePort(), m => m.Port = port));
+        var walker = Create(Walker(FreePort(), m => m.Port = port));
         Assert.True((await walker.TestConnectionAsync()).Success);
 
         await walker.StartAsync();

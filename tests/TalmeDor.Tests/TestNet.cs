@@ -49,12 +49,17 @@ internal static class TestNet
         return BacnetWalkerSettingsCodec.ToSourceDto(model);
     }
 
-    public static async Task<SourceAdapterBase> StartAsync(SourceDto source, IAviLogger? log = null)
+    public static SourceAdapterBase Create(SourceDto source, IAviLogger? log = null)
     {
         log ??= NullAviLogger.Instance;
-        var adapter = source.SourceType == "norrelio.plugin.bacnetwalker"
+        return source.SourceType == "norrelio.plugin.bacnetwalker"
             ? new BacnetWalkerAdapterFactory(log).Create(source)
             : new BacnetAgentAdapterFactory(log).Create(source);
+    }
+
+    public static async Task<SourceAdapterBase> StartAsync(SourceDto source, IAviLogger? log = null)
+    {
+        var adapter = Create(source, log);
         await adapter.StartAsync();
         return adapter;
     }
