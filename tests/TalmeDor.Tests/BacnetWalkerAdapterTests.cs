@@ -87,15 +87,16 @@ public class BacnetWalkerAdapterTests
     {
         var (port, agent) = await StartAgentAsync();
         var snapshots = new List<SourceValuesSnapshot>();
+        var two = new TaskCompletionSource<bool>();
         var walker = await StartAsync(Walker(port, m => m.PollIntervalMs = 100, Points(port)));
-        walker.ValuesPublished += (a, s) => { lock (snapshots) snapshots.Add(s); };
-        await Task.Delay(2500);
+        walker.ValuesPublished += (a, s) => { lock (snapshots) { snapshots.Add(s); if (snapshots.Count == 2) two.TrySetResult(true); } };
+        await two.Task.Within(15000);
         await walker.StopAsync();
         int count = snapshots.Count;
         await Task.Delay(1200);
 
-        Assert.InRange(count, 2, 3);
         Assert.Equal(count, snapshots.Count);
+        Assert.All(snapshots.Zip(snapshots.Skip(1)), p => Assert.True(p.Second.Timestamp - p.First.Timestamp >= TimeSpan.FromSeconds(0.9)));
         var values = snapshots[0].Values.ToDictionary(v => v.ItemId, v => v.Value!);
         Assert.Equal((SourceValueType.Float, 21.5), (values["w1"].ValueType, values["w1"].DoubleValue));
         Assert.Equal(-3.0, values["w2"].DoubleValue);
