@@ -28,8 +28,11 @@ public class BacnetAgentAdapterTests
         peer.OnIam += (s, a, deviceId, m, seg, v) => { lock (iams) iams.Add(deviceId); };
 
         peer.WhoIs(20000, 30000, Address(port));
+        // The agent answers in order, so an I-Am to that Who-Is would be in before this read's answer.
+        peer.Read(port, Device, BacnetPropertyIds.PROP_OBJECT_NAME);
+        Assert.Empty(iams);
         peer.WhoIs(12000, 13000, Address(port));
-        await Task.Delay(500);
+        await Until(() => iams.Count > 0);
 
         Assert.Equal([12345u], iams);
         await agent.StopAsync();

@@ -40,7 +40,7 @@ public class BacnetWalkerAdapterTests
         var walkerWithAgentId = await StartAsync(Walker(port, m => m.DeviceId = 12345), sameId);
         var samePort = new RecordingLogger();
         var walkerOnAgentPort = await StartAsync(Walker(port, m => m.Port = port), samePort);
-        await Task.Delay(500);
+        await Until(() => log.Has("IAm Received!") && sameId.Has("Ignoring IAm from self") && samePort.Has("Ignoring IAm from self"));
 
         Assert.True(log.Has($"IAm Received! Device 12345 at {Loopback}:{port}"));
         Assert.True(sameId.Has("Ignoring IAm from self (DeviceId 12345)"));

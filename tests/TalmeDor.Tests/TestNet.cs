@@ -77,6 +77,14 @@ internal static class TestNet
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(ms)));
         return await task;
     }
+
+    /// <summary>Waits until the condition holds, checking it every 20 ms for at most ms.</summary>
+    public static async Task Until(Func<bool> condition, int ms = 15000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!condition() && DateTime.UtcNow < end) await Task.Delay(20);
+        Assert.True(condition());
+    }
 }
 
 /// <summary>
