@@ -40,6 +40,8 @@ public class BacnetWalkerAdapterTests
         var walkerWithAgentId = await StartAsync(Walker(port, m => m.DeviceId = 12345), sameId);
         var samePort = new RecordingLogger();
         var walkerOnAgentPort = await StartAsync(Walker(port, m => m.Port = port), samePort);
+        var otherAddress = new RecordingLogger();
+        var walkerOnAgentPortElsewhere = await StartAsync(Walker(port, m => { m.HostOrUrl = "127.0.0.2"; m.Port = port; }), otherAddress);
         await Until(() => log.Has("IAm Received!") && sameId.Has("Ignoring IAm from self") && samePort.Has("Ignoring IAm from self"));
 
         Assert.True(log.Has($"IAm Received! Device 12345 at {Loopback}:{port}"));
@@ -47,7 +49,11 @@ public class BacnetWalkerAdapterTests
         Assert.False(sameId.Has("IAm Received"));
         Assert.True(samePort.Has($"Ignoring IAm from self port ({port})"));
         Assert.False(samePort.Has("IAm Received"));
-        foreach (var adapter in new[] { walker, walkerWithAgentId, walkerOnAgentPort, agent }) await adapter.StopAsync();
+        // The same port on another address is another device.
+        await Until(() => otherAddress.Has("IAm"));
+        Assert.True(otherAddress.Has($"IAm Received! Device 12345 at {Loopback}:{port}"));
+        Assert.False(otherAddress.Has("Ignoring IAm"));
+        foreach (var adapter in new[] { walker, walkerWithAgentId, walkerOnAgentPort, walkerOnAgentPortElsewhere, agent }) await adapter.StopAsync();
     }
 
     [Fact]

@@ -66,16 +66,16 @@ namespace TalmeDor.Sources.Bacnet
             return;
           }
 
-          // Filter out IAm messages sent from our own port
+          // Filter out IAm messages sent from our own address and port
           if (adr.type == BacnetAddressTypes.IP && adr.adr != null && adr.adr.Length >= 6)
           {
-            // Bytes 4 and 5 of a BACnet/IP address hold the UDP port in big-endian order, for
-            // example bytes 0xBA 0xC0 give port 47808. An IAm arriving from our own local port is
-            // our own broadcast echoed back, so it is dropped to keep this walker out of the
-            // device list.
+            // Bytes 0 to 3 of a BACnet/IP address hold the IP and bytes 4 and 5 the UDP port in
+            // big-endian order, for example bytes 0xBA 0xC0 give port 47808. An IAm arriving from
+            // our own local address and port is our own broadcast echoed back, so it is dropped to
+            // keep this walker out of the device list; other devices may use the same port.
             ushort senderPort = (ushort)((adr.adr[4] << 8) | adr.adr[5]);
             var localEp = transport.LocalEndPoint;
-            if (senderPort == localEp.Port)
+            if (senderPort == localEp.Port && new IPAddress(adr.adr[..4]).Equals(localEp.Address))
             {
               _log.Trace($"[{SourceName}] Ignoring IAm from self port ({senderPort})");
               return;
