@@ -73,6 +73,26 @@ public class BacnetWalkerAdapterTests
     }
 
     [Fact]
+    public async Task Browse_keeps_the_same_object_of_two_devices_apart()
+    {
+        int portA = FreePort(), portB = FreePort(), remotePort = FreePort();
+        var a = await StartAsync(Agent(portA, edit: m => m.DeviceId = 1, points: Point("a", BacnetObjectTypes.OBJECT_ANALOG_VALUE, 1, SourceValueType.Double)));
+        var b = await StartAsync(Agent(portB, edit: m => m.DeviceId = 2, points: Point("b", BacnetObjectTypes.OBJECT_ANALOG_VALUE, 1, SourceValueType.Double)));
+        var walker = await StartAsync(Walker(remotePort));
+        // In a BBMD's place: it hears the walker's Who-Is broadcast and forwards it to both devices.
+        using var bbmd = new UdpClient(new IPEndPoint(IPAddress.Any, remotePort));
+
+        var browse = walker.BrowseCatalogAsync(true);
+        var whoIs = await bbmd.ReceiveAsync().Within();
+        var from = whoIs.RemoteEndPoint;
+        byte[] forwarded = [0x81, 0x04, 0x00, (byte)(whoIs.Buffer.Length + 6), .. from.Address.GetAddressBytes(), (byte)(from.Port >> 8), (byte)from.Port, .. whoIs.Buffer[4..]];
+        foreach (var port in new[] { portA, portB }) await bbmd.SendAsync(forwarded, new IPEndPoint(IPAddress.Loopback, port));
+
+        Assert.Equal(["dev1_OBJECT_ANALOG_VALUE_1", "dev2_OBJECT_ANALOG_VALUE_1"], (await browse)!.Items.Select(i => i.Id).Order());
+        foreach (var adapter in new[] { walker, a, b }) await adapter.StopAsync();
+    }
+
+    [Fact]
     public async Task An_object_list_too_large_for_one_reply_is_read_index_by_index()
     {
         var (port, agent) = await StartAgentAsync(300);

@@ -216,11 +216,10 @@ namespace TalmeDor.Sources.Bacnet
 
       _log.Info($"[{SourceName}] Browsing complete. Total items in catalog: {items.Count}");
 
-      // Catalog entries are deduplicated by the part after the first '/', so the same object type
-      // and instance seen at two endpoints collapses to one entry. A configured point (IsCached
-      // true) wins over a discovered one; otherwise the first in the group is kept. Paths with no
-      // '/' group by the whole path.
-      var uniqueItems = items.GroupBy(i => i.Path.Contains('/') ? i.Path.Split('/')[1] : i.Path)
+      // Catalog entries are deduplicated by their whole path, endpoint included, so the same object
+      // type and instance at two endpoints stays two entries. A configured point (IsCached true)
+      // wins over a discovered one; otherwise the first in the group is kept.
+      var uniqueItems = items.GroupBy(i => i.Path)
                              .Select(g => g.FirstOrDefault(x => x.IsCached) ?? g.First())
                              .ToList();
 
