@@ -96,6 +96,14 @@ public class BacnetAgentAdapterTests
         var value = Assert.Single((await published.Task.Within()).Values);
         Assert.Equal(("av1", 7.25), (value.ItemId, value.Value!.DoubleValue));
         Assert.Equal(7.25, (await agent.ReadAsync(new SourceReadRequest { ItemId = "av1" })).ItemValue!.Value!.DoubleValue);
+
+        // A value of another type is kept as the point's type: SIGNED 7 on the Float point, ENUMERATED 1 on the Bool one.
+        Assert.True(peer.WritePropertyRequest(Address(port), Analog, BacnetPropertyIds.PROP_PRESENT_VALUE,
+            [new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_SIGNED_INT, 7)]));
+        Assert.True(peer.WritePropertyRequest(Address(port), Binary, BacnetPropertyIds.PROP_PRESENT_VALUE,
+            [new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, 1u)]));
+        Assert.Equal(7f, peer.Read(port, Analog, BacnetPropertyIds.PROP_PRESENT_VALUE)[0].Value);
+        Assert.Equal(true, peer.Read(port, Binary, BacnetPropertyIds.PROP_PRESENT_VALUE)[0].Value);
         await agent.StopAsync();
     }
 

@@ -401,9 +401,16 @@ public class BacnetAgentAdapter : SourceAdapterBase
             if (value.value != null && value.value.Count > 0)
             {
                 // Only the first value is used, and the write priority is ignored. The value is
-                // stored in the form the network sent it, which can differ from the point's
-                // DataType until a read converts it.
+                // converted to the point's DataType before it is stored, so a read, which converts
+                // by that type, returns what was written.
                 var val = value.value[0];
+                val.Value = point.DataType switch
+                {
+                    SourceValueType.Float or SourceValueType.Double => Convert.ToDouble(val.Value),
+                    SourceValueType.Int32 => Convert.ToInt32(val.Value),
+                    SourceValueType.Bool => Convert.ToBoolean(val.Value),
+                    _ => Convert.ToString(val.Value)
+                };
                 var sourceVal = MapBacnetValueToSourceValue(val);
                 _store[point.Id] = sourceVal;
                 _log.Debug($"[{SourceName}] Point '{point.Name}' updated by network write: {sourceVal?.ToObject()}");
