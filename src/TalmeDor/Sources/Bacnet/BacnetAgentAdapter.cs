@@ -40,6 +40,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
             var pid = System.Diagnostics.Process.GetCurrentProcess().Id;
             _log.Info($"[{SourceName}] Starting BACnet Agent (ID: {_config.DeviceId}, PID: {pid}) on port {_config.Port} with {_config.SelectedPoints.Count} points.");
             
+            UdpClient? udpClient = null;
             try
             {
                 // Port 0 in the settings means the standard BACnet/IP port 47808. The log line and
@@ -62,7 +63,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
                 // on the same host can share the port. Every non-public UdpClient field on the
                 // transport is then overwritten with this socket. This has to happen before
                 // _transport.Start(), because Start works on those fields.
-                var udpClient = new UdpClient();
+                udpClient = new UdpClient();
                 udpClient.ExclusiveAddressUse = false;
                 udpClient.Client.Bind(new IPEndPoint(bindIp, bindPort));
                 // Replace the transport's internal UdpClient fields with the socket bound above.
@@ -79,6 +80,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
             catch (Exception bindEx)
             {
                 _log.Error(bindEx, $"[{SourceName}] CRITICAL: Could not bind to port {_config.Port}. Detailed error: {bindEx.Message}");
+                udpClient?.Dispose();
                 _transport?.Dispose();
                 _transport = null;
                 await SetConnectionStateAsync(SourceConnectionState.Faulted, "Port conflict: " + bindEx.Message, null, null);
