@@ -131,7 +131,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
         _log.Debug($"[{SourceName}] Responding to WhoIs from {adr}");
         
         // The I-Am reply goes to the address that asked, not to a broadcast.
-        sender.Iam((uint)_config.DeviceId, BacnetSegmentations.SEGMENTATION_BOTH, adr, null);
+        sender.Iam((uint)_config.DeviceId, BacnetSegmentations.SEGMENTATION_NONE, adr, null);
     }
 
     /// <summary>
