@@ -21,6 +21,7 @@ public partial class BacnetSourceEditorViewModel : ObservableObject, ISourceEdit
 {
     private readonly IIpcClient _ipcClient;
     private readonly SourceDto? _originalSource;
+    private readonly Dictionary<string, string> _extraSettings;
 
     [ObservableProperty]
     private string _name = string.Empty;
@@ -93,6 +94,7 @@ public partial class BacnetSourceEditorViewModel : ObservableObject, ISourceEdit
         _bbmdPort = model.BbmdPort > 0 ? model.BbmdPort : 47808;
         _bbmdTtl = model.BbmdTtl > 0 ? model.BbmdTtl : 1800;
         _notes = model.Notes;
+        _extraSettings = model.ExtraSettings;
 
         foreach (var p in model.SelectedPoints)
             Points.Add(p);
@@ -148,7 +150,8 @@ public partial class BacnetSourceEditorViewModel : ObservableObject, ISourceEdit
                 BbmdPort = BbmdPort,
                 BbmdTtl = BbmdTtl,
                 Notes = Notes,
-                SelectedPoints = Points.ToList()
+                SelectedPoints = Points.ToList(),
+                ExtraSettings = _extraSettings
             };
 
             var dto = BacnetAgentSettingsCodec.ToSourceDto(model, null);

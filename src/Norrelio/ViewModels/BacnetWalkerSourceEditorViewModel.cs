@@ -16,6 +16,7 @@ namespace Norrelio.ViewModels
     {
         private readonly IIpcClient? _ipcClient;
         private readonly SourceDto? _originalSource;
+        private readonly Dictionary<string, string> _extraSettings;
 
         public string SourceType => "norrelio.plugin.bacnetwalker";
         
@@ -105,6 +106,7 @@ namespace Norrelio.ViewModels
             _bbmdPort = model.BbmdPort > 0 ? model.BbmdPort : 47808;
             _bbmdTtl = model.BbmdTtl > 0 ? model.BbmdTtl : 1800;
             _notes = model.Notes ?? "";
+            _extraSettings = model.ExtraSettings;
 
             foreach (var p in model.SelectedPoints)
             {
@@ -142,7 +144,8 @@ namespace Norrelio.ViewModels
                     BbmdPort = this.BbmdPort,
                     BbmdTtl = this.BbmdTtl,
                     Notes = this.Notes,
-                    SelectedPoints = Points.ToList()
+                    SelectedPoints = Points.ToList(),
+                    ExtraSettings = _extraSettings
                 };
 
                 // The model carries the original Id when editing, so the upsert replaces the
