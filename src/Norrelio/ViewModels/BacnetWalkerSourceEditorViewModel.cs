@@ -281,10 +281,10 @@ namespace Norrelio.ViewModels
 
                 // Remove points that were deselected
                 var selectedDescs = new HashSet<string>(vm.SelectedItems.Select(x => x.Id), System.StringComparer.OrdinalIgnoreCase);
-                // Runs after the merge, so any point whose Id is not among the dialog's selected
-                // items is dropped, including points just added whose descriptor Id differs from
-                // the item Id.
-                var toRemove = Points.Where(p => !selectedDescs.Contains(p.Id)).ToList();
+                // Runs after the merge: a point that the dialog listed and that is not among its
+                // selected items is dropped. A point the dialog did not list, as when discovery
+                // failed, stays.
+                var toRemove = Points.Where(p => !selectedDescs.Contains(p.Id) && vm.AllDescriptors.Any(d => string.Equals(d.Id, p.Id, System.StringComparison.OrdinalIgnoreCase))).ToList();
                 foreach (var p in toRemove)
                 {
                     Points.Remove(p);
