@@ -189,8 +189,8 @@ public partial class BacnetNodeSelectionViewModel : ObservableObject
 
     public void RefreshList()
     {
-        // Item view models are rebuilt on every filter change, so checks made in the list and not
-        // in _preselectedIds are lost when the filter changes.
+        // Item view models are rebuilt on every filter change from _preselectedIds, which
+        // SyncSelectedItems keeps up to date with the checks made in the list.
         DisplayedItems.Clear();
 
         IEnumerable<SourceItemDescriptor> query = AllDescriptors.AsEnumerable();
@@ -216,11 +216,16 @@ public partial class BacnetNodeSelectionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Visible items report their live checkbox state. Items hidden by the filter count as selected
-    /// only if preselected, so the result keeps AllDescriptors order.
+    /// Visible items report their live checkbox state, which is kept in _preselectedIds. Items
+    /// hidden by the filter count as selected when their id is there, so the result keeps
+    /// AllDescriptors order.
     /// </summary>
     private void SyncSelectedItems()
     {
+        foreach (var vm in DisplayedItems)
+        {
+            if (vm.IsSelected) _preselectedIds.Add(vm.Id); else _preselectedIds.Remove(vm.Id);
+        }
         SelectedItems.Clear();
         foreach (var desc in AllDescriptors)
         {
@@ -236,9 +241,8 @@ public partial class BacnetNodeSelectionViewModel : ObservableObject
             {
                 if (_preselectedIds.Contains(desc.Id))
                 {
-                    // This copy has no callback and is not shown in the list, so unchecking it
-                    // changes nothing else.
-                    SelectedItems.Add(new BacnetNodeSelectionItemViewModel(desc, true));
+                    // This copy is not shown in the list; unchecking it runs this sync again.
+                    SelectedItems.Add(new BacnetNodeSelectionItemViewModel(desc, true, SyncSelectedItems));
                 }
             }
         }
@@ -249,8 +253,9 @@ public partial class BacnetNodeSelectionViewModel : ObservableObject
     {
         if (item is not null)
         {
-            // Only the passed item and a matching visible item are cleared. _preselectedIds is
-            // left as it is, so a hidden preselected point returns on the next sync.
+            // The id leaves _preselectedIds first, so a hidden point stays out on the sync that
+            // clearing the item runs.
+            _preselectedIds.Remove(item.Id);
             item.IsSelected = false;
 
             // If it is also visible in the avail list, sync its state
