@@ -56,7 +56,7 @@ namespace TalmeDor.Sources.Bacnet
         // The client waits 1000 ms per request and tries up to 3 times.
         _client = new BacnetClient(transport, 1000, 3);
 
-        _client.OnIam += (BacnetClient sender, BacnetAddress adr, uint deviceId, uint maxSegments, BacnetSegmentations segmentation, ushort vendorId) =>
+        _client.OnIam += (BacnetClient sender, BacnetAddress adr, uint deviceId, uint maxApdu, BacnetSegmentations segmentation, ushort vendorId) =>
         {
           // A device reporting our own configured DeviceId is skipped so the walker never browses
           // itself.
@@ -578,8 +578,8 @@ namespace TalmeDor.Sources.Bacnet
     protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
     {
       // Simple test to see if port is bindable/available
-      bool rlt = false;
-      string? err = null;
+      bool success = false;
+      string? error = null;
       try
       {
         // Opening the transport and starting the client only proves the local port can be bound.
@@ -592,13 +592,13 @@ namespace TalmeDor.Sources.Bacnet
         client.WhoIs();
         // This pauses one second before disposal so the WhoIs can go out.
         Thread.Sleep(1000);
-        rlt = true;
+        success = true;
       }
       catch (Exception ex)
       {
-        err = ex.Message;
+        error = ex.Message;
       }
-      return Task.FromResult(new SourceTestResult { Success = rlt, Error = err });
+      return Task.FromResult(new SourceTestResult { Success = success, Error = error });
     }
   }
 }
