@@ -380,12 +380,10 @@ namespace TalmeDor.Sources.Bacnet
 
       if (success && objList != null)
       {
-        BacnetObjectId sub = default;
         foreach (var val in objList)
         {
-          if (val.Value is BacnetObjectId)
+          if (val.Value is BacnetObjectId sub)
           {
-            sub = (BacnetObjectId)val.Value;
             // The device object itself is left out of the catalog; only its child objects become
             // items.
             if (sub.type == BacnetObjectTypes.OBJECT_DEVICE) continue;
@@ -393,7 +391,7 @@ namespace TalmeDor.Sources.Bacnet
             {
               Id = $"dev{deviceId}_{sub.type}_{sub.instance}",
               DisplayName = $"{sub.type}:{sub.instance}",
-              Path = $"{adr}/{(BacnetObjectTypes)sub.type}:{sub.instance}",
+              Path = $"{adr}/{sub.type}:{sub.instance}",
               Category = $"{deviceName} ({adr})",
               Kind = SourceItemKind.DataPoint,
               Access = SourceItemAccess.Read,
