@@ -92,8 +92,8 @@ public class BacnetAgentAdapter : SourceAdapterBase
             _client = new BacnetClient(_transport, 1000, 3); // 1s timeout
             
             _client.OnWhoIs += Client_OnWhoIs;
-            _client.OnReadPropertyRequest += (BacnetClient s, BacnetAddress a, byte i, BacnetObjectId o, BacnetPropertyReference p, BacnetMaxSegments m) => Client_OnReadPropertyRequest(s, a, i, o, p, m);
-            _client.OnWritePropertyRequest += (BacnetClient s, BacnetAddress a, byte i, BacnetObjectId o, BacnetPropertyValue v, BacnetMaxSegments m) => Client_OnWritePropertyRequest(s, a, i, o, v, m);
+            _client.OnReadPropertyRequest += Client_OnReadPropertyRequest;
+            _client.OnWritePropertyRequest += Client_OnWritePropertyRequest;
             
             _client.Start();
 
@@ -329,7 +329,7 @@ public class BacnetAgentAdapter : SourceAdapterBase
                         if (property.propertyArrayIndex == 0)
                         {
                             // Return 16 (standard size)
-                            sender.ReadPropertyResponse(adr, invokeId, null, objId, property, new[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_UNSIGNED_INT, (uint)16) });
+                            sender.ReadPropertyResponse(adr, invokeId, null, objId, property, new[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_UNSIGNED_INT, 16u) });
                         }
                         else if (property.propertyArrayIndex == uint.MaxValue)
                         {
@@ -354,9 +354,9 @@ public class BacnetAgentAdapter : SourceAdapterBase
             }
 
             // Fallback for standard object types that weren't explicitly handled or Device object not matching exact ID
-            bool is_supported = objId.type == BacnetObjectTypes.OBJECT_DEVICE && ((int)objId.instance == _config.DeviceId || objId.instance == 4194303) || point != null;
+            bool isSupported = objId.type == BacnetObjectTypes.OBJECT_DEVICE && ((int)objId.instance == _config.DeviceId || objId.instance == 4194303) || point != null;
             
-            if (!is_supported)
+            if (!isSupported)
             {
                 _log.Debug($"[{SourceName}] Unknown Object requested: {objId.type}:{objId.instance}. Responding with NULL.");
                 sender.ReadPropertyResponse(adr, invokeId, null, objId, property, new[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_NULL, null) });
