@@ -105,9 +105,9 @@ public static class BacnetAgentSettingsCodec
 
     public static List<BacnetPointDto> ReadPoints(IDictionary<string, string> settings)
     {
-        if (settings.TryGetValue(PointsJsonKey, out var pj) && !string.IsNullOrWhiteSpace(pj))
+        if (settings.TryGetValue(PointsJsonKey, out var json) && !string.IsNullOrWhiteSpace(json))
         {
-            return DeserializeList<BacnetPointDto>(pj);
+            return DeserializeList<BacnetPointDto>(json);
         }
         return new List<BacnetPointDto>();
     }
