@@ -128,14 +128,13 @@ namespace Norrelio.ViewModels
             IsSaving = true;
             try
             {
-                var port = 0;
                 var model = new BacnetWalkerEditorModel
                 {
                     Id = _originalSource?.Id ?? Guid.NewGuid(),
                     Name = this.Name,
                     Enabled = this.Enabled,
                     HostOrUrl = this.Host,
-                    Port = port,
+                    Port = 0,
                     RemotePort = this.RemotePort,
                     DeviceId = this.DeviceId,
                     PollIntervalMs = this.PollInterval,

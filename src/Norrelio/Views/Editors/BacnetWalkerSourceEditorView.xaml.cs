@@ -14,13 +14,12 @@ public partial class BacnetWalkerSourceEditorView : UserControl
     private void DataGrid_Sorting(object sender, DataGridSortingEventArgs e)
     {
         var direction = ToggleSortDirection((DataGrid)sender, e);
-        var column = e.Column;
 
         if (DataContext is BacnetWalkerSourceEditorViewModel vm)
         {
             // SortMemberPath is empty for columns without one, and the view model receives it as
             // it is.
-            vm.SortPoints(column.SortMemberPath, direction);
+            vm.SortPoints(e.Column.SortMemberPath, direction);
         }
     }
 
